@@ -9,7 +9,7 @@ namespace OdinsMantle
 {
     internal static class MantleDescription
     {
-        private const string BaseDescription =
+        internal const string BaseDescription =
             "A cloak worthy of one who would walk among the gods.";
 
         private const string TooltipMarker =
