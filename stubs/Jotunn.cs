@@ -85,18 +85,17 @@ namespace Jotunn.Entities
     public class CustomItem
     {
         public GameObject ItemPrefab { get; }
-        public ItemDrop ItemDrop { get; }
         public ItemConfig ItemConfig { get; }
 
         /// <summary>Clones the base prefab's item under the new name, with the config's name and description.</summary>
         public CustomItem(string name, string basePrefabName, ItemConfig itemConfig)
         {
             ItemPrefab = new GameObject(name, typeof(ItemDrop));
-            ItemDrop = ItemPrefab.GetComponent<ItemDrop>();
-            ItemDrop.m_itemData = ObjectDB.instance.GetItemPrefab(basePrefabName).GetComponent<ItemDrop>().m_itemData.Clone();
-            ItemDrop.m_itemData.m_shared = ItemDrop.m_itemData.m_shared.Clone();
-            ItemDrop.m_itemData.m_shared.m_name = itemConfig.Name;
-            ItemDrop.m_itemData.m_shared.m_description = itemConfig.Description;
+            ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(basePrefabName).GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_shared = item.m_shared.Clone();
+            item.m_shared.m_name = itemConfig.Name;
+            item.m_shared.m_description = itemConfig.Description;
+            ItemPrefab.GetComponent<ItemDrop>().m_itemData = item;
             ItemConfig = itemConfig;
         }
     }

@@ -16,7 +16,7 @@ public static class HostProgram
     /// <summary>Starts the game, loads the mod's plug-ins and raises Jotunn's events, in the game's order.</summary>
     public static void Start()
     {
-        new GameObject("_GameMain", typeof(ObjectDB), typeof(InventoryGui));
+        new GameObject("_GameMain", typeof(ObjectDB));
         PluginHost = new GameObject("BepInEx_Manager");
         foreach (Type type in Assembly.Load("OdinsMantle").GetTypes().Where(type => typeof(BaseUnityPlugin).IsAssignableFrom(type)))
         {
