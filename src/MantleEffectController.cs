@@ -735,9 +735,24 @@ namespace OdinsMantle
         private static class MooseRunStaminaPatch
         {
             private static string lastDiagnosticState = string.Empty;
+            private static Player reducedPlayer;
+            private static float baseDrain;
 
-            // This runs on every UpdateStats, so it scales the field that vanilla has just
-            // recalculated in the same call. For example, a drain of 10 becomes 8.
+            /// <summary>
+            /// The drain is a persistent field, so this puts back the base that the previous
+            /// Postfix cut. The cut is applied once, and it is gone once the mantle is off.
+            /// </summary>
+            private static void Prefix(Player __instance, ref float ___m_runStaminaDrain)
+            {
+                if (__instance != null && __instance == reducedPlayer)
+                {
+                    ___m_runStaminaDrain = baseDrain;
+                    reducedPlayer = null;
+                }
+            }
+
+            // This runs on every UpdateStats, after Prefix has restored the base. For example, a
+            // drain of 10 becomes 8.
             private static void Postfix(Player __instance, ref float ___m_runStaminaDrain)
             {
                 if (__instance == null || __instance != Player.m_localPlayer)
@@ -754,6 +769,8 @@ namespace OdinsMantle
                 float originalDrain = ___m_runStaminaDrain;
                 // Moose Hide: running uses 20% less stamina per second.
                 ___m_runStaminaDrain = ___m_runStaminaDrain * 0.8f;
+                reducedPlayer = __instance;
+                baseDrain = originalDrain;
 
                 string diagnostic = string.Format(
                     "Moose run stamina reduction active; baseDrain={0:0.##}; adjustedDrain={1:0.##}",

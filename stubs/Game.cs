@@ -123,10 +123,10 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetRunSpeedFactor() => m_runSpeedFactor;
 
+    /// <summary>Recomputes the Eitr regeneration; the run stamina drain is a persistent field, as in the game.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateStats(float dt)
     {
-        m_runStaminaDrain = BaseRunStaminaDrain;
         m_eiterRegen = BaseEitrRegen;
     }
 }

@@ -85,6 +85,9 @@ public class WornMantleTests
         player.UpdateStats(0.02f);
         player.UpdateStats(0.02f);
         Assert.Equal(8f, player.m_runStaminaDrain, 4);
+        Mantle(player).m_equipped = false;
+        player.UpdateStats(0.02f);
+        Assert.Equal(10f, player.m_runStaminaDrain, 4);
         Player ashen = Wear("CapeAsh");
         ashen.UpdateStats(0.02f);
         Assert.Equal(10f, ashen.m_runStaminaDrain);
