@@ -106,13 +106,12 @@ public class Humanoid : Character
 
 public class Player : Humanoid
 {
-    private const float BaseRunStaminaDrain = 10f;
     private const float BaseEitrRegen = 2f;
 
     public static Player m_localPlayer;
     public CraftingStation m_currentStation;
     public float m_runSpeedFactor = 1f;
-    public float m_runStaminaDrain = BaseRunStaminaDrain;
+    public float m_runStaminaDrain = 10f;
     public float m_eiterRegen = BaseEitrRegen;
 
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
