@@ -95,7 +95,7 @@ namespace OdinsMantle
             // Five slots match the "/5 fused" display and the limit of 5 in FusionRules. Offsets
             // run from -156 to +156 in steps of 78, centred on slot 2.
             fusedIcons.Clear();
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < FusionDefinitions.MaximumFusedCloaks; i++)
             {
                 float offset = (i - 2) * 78f;
                 fusedIcons.Add(CreateItemIcon("FusedCapeIcon" + i, offset, -83f, 36f));
@@ -379,7 +379,7 @@ namespace OdinsMantle
             SetIcon(sourceIcon, source);
             SetLabel(mantleText, mantle == null
                 ? "Odin's Mantle: not found in inventory"
-                : "Odin's Mantle (" + FusionData.GetSources(mantle).Count + "/" + 5 + " fused)");
+                : "Odin's Mantle (" + FusionData.GetSources(mantle).Count + "/" + FusionDefinitions.MaximumFusedCloaks + " fused)");
             SetLabel(sourceText, source == null
                 ? "Source Cape: not found in inventory"
                 : "Source Cape: " + GetDisplayName(source));

@@ -12,10 +12,10 @@ namespace OdinsMantle
         /// </summary>
         internal static int GetMaxSourceCloaksForStationLevel(int stationLevel)
         {
-            if (stationLevel < 2)
+            if (stationLevel < FusionDefinitions.FirstFusionStationLevel)
                 return 0;
 
-            return Math.Min(stationLevel, 5);
+            return Math.Min(stationLevel, FusionDefinitions.MaximumFusedCloaks);
         }
 
         /// <summary>
@@ -51,7 +51,7 @@ namespace OdinsMantle
                 return false;
             }
 
-            if (stationLevel < 2)
+            if (stationLevel < FusionDefinitions.FirstFusionStationLevel)
             {
                 reason = "Upgrade the Galdr Table to level 2 before fusing cloaks.";
                 return false;
@@ -99,7 +99,7 @@ namespace OdinsMantle
                 return false;
             }
 
-            if (stationLevel < 2)
+            if (stationLevel < FusionDefinitions.FirstFusionStationLevel)
             {
                 reason = "Upgrade the Galdr Table to level 2 before fusing cloaks.";
                 return false;

@@ -11,8 +11,8 @@ namespace OdinsMantle
     {
         private const string SlowFallEffect = "SlowFall";
         private const string MantleFrostEffect = "SetEffect_WolfArmor";
-        private static readonly int SlowFallHash = StableHashCode("SlowFall");
-        private static readonly int MantleFrostHash = StableHashCode("SetEffect_WolfArmor");
+        private static readonly int SlowFallHash = StableHashCode(SlowFallEffect);
+        private static readonly int MantleFrostHash = StableHashCode(MantleFrostEffect);
         private static bool mantleWasEquipped;
         private static bool warnedSlowFall;
         private static bool warnedMantleFrost;
