@@ -540,13 +540,7 @@ namespace OdinsMantle
                 }
 
                 ItemDrop.ItemData mantle;
-                if (!IsMantleEquipped(player, out mantle))
-                {
-                    return;
-                }
-
-                bool active = FusionEffectResolver.HasEffect(mantle, MantleEffect.WildRun);
-                if (!active)
+                if (!IsMantleEquipped(player, out mantle) || !FusionEffectResolver.HasEffect(mantle, MantleEffect.WildRun))
                 {
                     return;
                 }
